@@ -50,15 +50,16 @@ namespace WpfApp
             // touching the ComboBox, which is disabled so it can't change.
             DeviceType = cbbDeviceType.Text;
 
-            // Convert.ToInt32 throws on non-numeric text here, outside StartListener's try, and
-            // the controls stay disabled.
-            StartListener(Convert.ToInt32(txtPort.Text));
+            // The port is converted inside StartListener's try, so that bad text is logged like
+            // any other failure to listen.
+            StartListener(txtPort.Text);
         }
 
-        private void StartListener(Int32 port)
+        private void StartListener(String portText)
         {
             try
             {
+                Int32 port = Convert.ToInt32(portText);
                 // IPAddress.Any accepts connections on every local interface.
                 _tcpListener = new TcpListener(new IPEndPoint(IPAddress.Any, port));
                 _tcpListener.Start();
@@ -122,9 +123,12 @@ namespace WpfApp
             }
             catch (Exception ex)
             {
-                // A failed Start (e.g. port in use) is only logged; the button stays disabled, so
-                // a retry needs a restart.
+                // A failed Start (e.g. bad text or port in use) is logged, and both controls are
+                // set back so that the user can correct the port and listen again.
                 InputLog($"{ex.Message}\r");
+                btnListen.IsEnabled = true;
+                btnListen.ClearValue(Control.ForegroundProperty);
+                cbbDeviceType.IsEnabled = true;
             }
         }
 
