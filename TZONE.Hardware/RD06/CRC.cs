@@ -19,7 +19,7 @@ namespace TZONE.Hardware.RD06.TcpUdp
                 }
             }
 
-            return crc.Length == 2 && value == (crc[0] * 256) + crc[1];
+            return value == (crc[0] * 256) + crc[1];
         }
     }
 }
