@@ -83,6 +83,7 @@ namespace WpfApp
                         // awaited or tracked, so several devices can be served at once.
                         Task.Run(() =>
                         {
+                            Byte[] received = [];
                             //TcpClient.Connected  //不可靠,网络中断后得到不是最新的连接状态
                             while (client.Connected)
                             {
@@ -100,11 +101,15 @@ namespace WpfApp
                                 {
                                     byte[] items = null;
                                     items = new byte[client.Available];
-                                    // Reads as many bytes as the socket reported buffered, so one
-                                    // read can hold part of a packet or several packets; each
-                                    // chunk is handed on as if it were exactly one packet.
-                                    netStream.Read(items, 0, items.Length);
-                                    OnSessionUplinkPacket(client, netStream, items);
+                                    // One read can hold part of a packet or several packets, so the
+                                    // bytes are kept until a packet is whole, and each packet is
+                                    // handed on by itself.
+                                    received = [.. received, .. items[..netStream.Read(items, 0, items.Length)]];
+                                    for (Int32 length = PacketLength(received); length > 0; length = PacketLength(received))
+                                    {
+                                        OnSessionUplinkPacket(client, netStream, received[..length]);
+                                        received = received[length..];
+                                    }
                                 }
 
                                 // Waits on the shared token, so cancelling while waiting makes
@@ -113,6 +118,7 @@ namespace WpfApp
                             }
 
                             OnSessionClosed(client);
+                            client.Close();
 
                         }, _cancellationTokenSource.Token);
                     }
@@ -186,6 +192,16 @@ namespace WpfApp
             {
                 InputLog($"{ex.Message}\r");
             }
+        }
+
+        // The length of the first whole packet in bytes, by the device type's frame; 0 while none is whole.
+        private Int32 PacketLength(Byte[] bytes)
+        {
+            if (DeviceType == "RD06")
+                return new TTP().PacketLength(bytes);
+            else if (DeviceType == "TT19" || DeviceType == "TT19EX")
+                return new TZONE.Hardware.TT19.TcpUdp.DD().PacketLength(bytes);
+            return bytes.Length;
         }
 
         private void RD06(TcpClient client, NetworkStream netStream, Byte[] bytes)

@@ -13,6 +13,8 @@ namespace TZONE.Hardware.RD06.TcpUdp
 
         private const Int32 TagLength = 8;
 
+        private const Int32 MinimumLength = 8;
+
         /// <summary>
         /// The device's own reading, J2Key = hardware ID; null when the packet is too short to hold it.
         /// </summary>
@@ -21,6 +23,26 @@ namespace TZONE.Hardware.RD06.TcpUdp
             if (bytes.Length < TagsIndex) return null;
 
             return DataPacket.Read(DataPacket.ReadBcdId(bytes, 4), bytes, 12);
+        }
+
+        /// <summary>
+        /// The length of the first packet at the start of bytes, which holds no length of its own: all of bytes when
+        /// they are one packet, else up to the first CRC that checks, from an A0 on, over at least A0, version,
+        /// command, serial and CRC; where that packet starts later, the bytes before it. 0 while no packet is whole.
+        /// </summary>
+        public Int32 PacketLength(Byte[] bytes)
+        {
+            if (bytes.Length >= MinimumLength && bytes[0] == 0xa0 && CRC.Check(bytes[..^2], bytes[^2..])) return bytes.Length;
+
+            for (Int32 end = MinimumLength; end <= bytes.Length; end++)
+            {
+                for (Int32 start = 0; start <= end - MinimumLength; start++)
+                {
+                    if (bytes[start] == 0xa0 && CRC.Check(bytes[start..(end - 2)], bytes[(end - 2)..end])) return start > 0 ? start : end;
+                }
+            }
+
+            return bytes.Length > 0 && bytes[0] != 0xa0 ? bytes.Length : 0;
         }
 
         /// <summary>

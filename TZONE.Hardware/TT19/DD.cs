@@ -13,6 +13,19 @@ namespace TZONE.Hardware.TT19.TcpUdp
         private const Int32 LbsIndex = 26;
 
         /// <summary>
+        /// The length of the first packet at the start of bytes: its length field, from 24 24 to the CRC, with the
+        /// header, the field itself and 0D 0A; all of bytes when they don't start with 54 5A. 0 while it isn't whole.
+        /// </summary>
+        public Int32 PacketLength(Byte[] bytes)
+        {
+            if (bytes.Length >= 2 && (bytes[0] != 0x54 || bytes[1] != 0x5A)) return bytes.Length;
+            if (bytes.Length < 4) return 0;
+
+            Int32 length = (bytes[2] * 256) + bytes[3] + 6;
+            return bytes.Length >= length ? length : 0;
+        }
+
+        /// <summary>
         /// J2Key = IMEI, with the state block's temperature and humidity; null when the packet is too short to hold them.
         /// </summary>
         public DataPacket DecodePackage(Byte[] bytes)

@@ -56,6 +56,19 @@ namespace TZONE.Hardware.Tests
         }
 
         [Fact]
+        public void PacketLengthFindsTheFirstWholePacketOfJoinedOrSplitReads()
+        {
+            var ttp = new TTP();
+            var badCrc = RD06Packet[..];
+            badCrc[20] ^= 0x01;
+            Assert.Equal(RD06Packet.Length, ttp.PacketLength([.. RD06Packet, .. RD06Packet]));
+            Assert.Equal(badCrc.Length, ttp.PacketLength([.. badCrc, .. RD06Packet]));
+            Assert.Equal(0, ttp.PacketLength(RD06Packet[..40]));
+            Assert.Equal(TT19Packet.Length, new DD().PacketLength([.. TT19Packet, .. TT19Packet]));
+            Assert.Equal(0, new DD().PacketLength(TT19Packet[..40]));
+        }
+
+        [Fact]
         public void PacketsTooShortToHoldTheReadingGiveNull()
         {
             Assert.Null(new TTP().DecodePackage(RD06Packet[..14]));
