@@ -213,7 +213,7 @@ namespace WpfApp
                 #region TTP - Step 1
 
                 // Big-endian 16-bit version, for example bytes 0x00,0x21 give 33.
-                Int32 progtocolVer = (bytes[1] * 256) + bytes[2];
+                Int32 protocolVersion = (bytes[1] * 256) + bytes[2];
 
                 //Command start ~ Command end
                 Byte commandId = bytes[3];
