@@ -99,8 +99,7 @@ namespace WpfApp
                                 }
                                 else if (netStream.DataAvailable)
                                 {
-                                    byte[] items = null;
-                                    items = new byte[client.Available];
+                                    byte[] items = new byte[client.Available];
                                     // One read can hold part of a packet or several packets, so the
                                     // bytes are kept until a packet is whole, and each packet is
                                     // handed on by itself.
@@ -125,7 +124,7 @@ namespace WpfApp
 
                     _tcpListener.Stop();
 
-                }, _cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default); // // cycle-consumer
+                }, _cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default); // cycle-consumer
             }
             catch (Exception ex)
             {
@@ -437,9 +436,6 @@ namespace WpfApp
                         InputLog("CRC is error !\r");
                         return;
                     }
-
-                    //END
-                    Int16 end = BitConverter.ToInt16(checkCode, 0);
                 }
 
                 //Command 2 bytes
